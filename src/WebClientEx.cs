@@ -1,0 +1,24 @@
+using System;
+using System.Net;
+
+namespace Valmeza
+{
+	public 		class 				WebClientEx: WebClient
+	{
+		public 	String 				Method
+		{
+			get { return(dm); }
+			set { dm = value; }
+		}
+		private String 				dm;
+
+		protected 		override 	WebRequest GetWebRequest(Uri address)
+		{
+			WebRequest result = base.GetWebRequest(address);
+			// A null or empty Method keeps the method WebClient picked for the call.
+			if(!String.IsNullOrEmpty(Method)) 
+				result.Method = Method;
+			return(result);
+		}
+	}
+}
