@@ -131,6 +131,7 @@ namespace Valmeza
                 browser.LifeSpanHandler = this;
                 browser.KeyboardHandler = this;
                 browser.MenuHandler = this;
+                browser.DialogHandler = this;
                 browser.LoadHandler = this;
                 browser.FocusHandler = this;
                 browser.LostFocus += browser_LostFocus;
@@ -195,6 +196,7 @@ namespace Valmeza
                 browser.LifeSpanHandler = this;
                 browser.KeyboardHandler = this;
                 browser.MenuHandler = this;
+                browser.DialogHandler = this;
                 browser.LoadHandler = this;
                 browser.FocusHandler = this;
                 browser.LostFocus += browser_LostFocus;

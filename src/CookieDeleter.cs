@@ -18,7 +18,7 @@ namespace Valmeza
             try
             {
                 // Any exception is caught and logged, so a failure never stops the application.
-                visitResult = CEF.VisitAllCookies(this);
+                visitResult = Cef.GetGlobalCookieManager().VisitAllCookies(this);
             }
             catch (Exception ex)
             {
@@ -26,7 +26,7 @@ namespace Valmeza
             }
         }
 
-        public bool Visit(System.Net.Cookie cookie, int count, int total, ref bool deleteCookie)
+        public bool Visit(CefSharp.Cookie cookie, int count, int total, ref bool deleteCookie)
         {
             // Setting deleteCookie to true marks this cookie for removal; returning true keeps the
             // visit going so every cookie is reached.

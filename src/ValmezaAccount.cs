@@ -16,6 +16,7 @@ using Microsoft.Win32;
 using CefSharp;
 using SimpleJson;
 using System.Timers;
+using Cookie = System.Net.Cookie;
 
 namespace Valmeza
 {
@@ -58,10 +59,11 @@ namespace Valmeza
     public bool setGuid(string _guid)
     {
       log(string.Format("setGuid ({0}), current={1}", _guid, guid));
-      var existing = api.findAccountByGuid(guid, this);
+      var existing = api.findAccountByGuid(_guid, this);
       if (existing != null)
       {
         log("account already exists, discarding");
+        guid = _guid;
         api.removeAccount(this);
         existing.StoreConfig();
         api.activateAccount(existing, false);
