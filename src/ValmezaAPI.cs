@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -44,6 +45,9 @@ namespace Valmeza
         public ValmezaAPI()
         {
             instance = this;
+            // Each account's poll holds a connection open; the API calls need more than the
+            // default two per host.
+            ServicePointManager.DefaultConnectionLimit = 50;
             RegistryKey config = Registry.CurrentUser.CreateSubKey(ConfigKey);
             double.TryParse(config.GetValue("ZoomLevel", "0").ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out browser_ZoomLevel);
             playSounds = readFlag(config, "PlaySounds", true);
@@ -207,9 +211,12 @@ namespace Valmeza
 
         public void loginSuccessfulNotify(ValmezaAccount a, bool interactive)
         {
-            updateUnreadConvs();
             if (a.connected)
+            {
+                a.appStatus = ValmezaAccount.AppStatus.ONLINE;
                 startPoll(a);
+            }
+            updateUnreadConvs();
         }
 
         /// <summary>
@@ -250,13 +257,16 @@ namespace Valmeza
 
         public void updateUnreadConvs()
         {
-            if (MainForm.Instance != null)
-                MainForm.Instance.setTrayMenu();
             updateSelector();
         }
 
+        /// <summary>
+        /// Shows the accounts' data and unread counts in the tray and the window's selector.
+        /// </summary>
         public void updateSelector()
         {
+            if (MainForm.Instance != null)
+                MainForm.Instance.setTrayMenu();
             ValmezaWindow.updateSelector();
         }
 

@@ -79,12 +79,18 @@ namespace CefSharp.WinForms
             Font = new Font(FontFamily.GenericSansSerif, 10f);
             new Thread(() =>
             {
-                foreach (Action a in work.GetConsumingEnumerable())
+                // Like the engine's own UI thread, this thread pumps messages, so timers that
+                // handlers start here tick; the first pump gives the thread its message queue.
+                Action a;
+                Application.DoEvents();
+                while (!closed && !work.IsCompleted)
                 {
-                    if (closed)
-                        break;
-                    try { a(); }
-                    catch (Exception e) { console("Error: " + e.Message, pageUrl, 0); }
+                    if (work.TryTake(out a, 20))
+                    {
+                        try { a(); }
+                        catch (Exception e) { console("Error: " + e.Message, pageUrl, 0); }
+                    }
+                    Application.DoEvents();
                 }
             }) { IsBackground = true, Name = "browser script thread" }.Start();
         }
