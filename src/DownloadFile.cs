@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Windows.Forms;
+using Valmeza.Controls;
 
 namespace Valmeza
 {
@@ -80,10 +81,7 @@ namespace Valmeza
 
         private static void ui(Action a)
         {
-            if (MainForm.Instance.InvokeRequired)
-                MainForm.Instance.BeginInvoke(a);
-            else
-                a();
+            MainForm.Instance.InvokeOnUiThreadIfRequired(a);
         }
 
         private static string freeName(string folder, string name)
