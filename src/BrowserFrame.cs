@@ -175,19 +175,23 @@ namespace Valmeza
             if (popupType == PopupType.None)
             {
                 IRequestContext context = createRequestContext(this.account.Guid);
-                browser = new ChromiumWebBrowser();
-                IFrame mainFrame = browser.GetMainFrame();
-                IRequest req = mainFrame.CreateRequest(true);
-                req.Url = browserUrl;
-                req.Method = "POST";
-                req.InitializePostData();
-                var contents = req.PostData.CreatePostDataElement();
-                contents.Bytes = System.Text.Encoding.ASCII.GetBytes(postData);
-                req.PostData.AddElement(contents);
-                NameValueCollection headers = new NameValueCollection();
-                headers.Add("Content-Type", "application/json");
-                req.Headers = headers;
-                mainFrame.LoadRequest(req);
+                browser = new ChromiumWebBrowser("", context);
+                // the browser is made after the control's handle, so the POST is loaded once it is initialized
+                browser.IsBrowserInitializedChanged += (sender, e) =>
+                {
+                    IFrame mainFrame = browser.GetMainFrame();
+                    IRequest req = mainFrame.CreateRequest(true);
+                    req.Url = browserUrl;
+                    req.Method = "POST";
+                    req.InitializePostData();
+                    var contents = req.PostData.CreatePostDataElement();
+                    contents.Bytes = System.Text.Encoding.UTF8.GetBytes(postData);
+                    req.PostData.AddElement(contents);
+                    NameValueCollection headers = new NameValueCollection();
+                    headers.Add("Content-Type", "application/json");
+                    req.Headers = headers;
+                    mainFrame.LoadRequest(req);
+                };
                 this.account.cookieManager = cookieManager = browser.RequestContext.GetDefaultCookieManager(null);
                 setBrowserCookies(cookieManager, () => { });
                 this.account.oldGuid = "";
@@ -501,6 +505,7 @@ namespace Valmeza
             });
         }
         public void updateMenu() {
+            int attempts = 0;
             while (true)
             {
                 try
@@ -510,7 +515,8 @@ namespace Valmeza
                 catch (Exception e)
                 {
                     log("updateMenu exception: " + e.Message);
-                    continue;
+                    if (++attempts < 3)
+                        continue;
                 }
                 break;
             }
@@ -1150,8 +1156,10 @@ namespace Valmeza
             settings.CefCommandLineArgs.Remove("enable-system-flash");
             settings.CefCommandLineArgs.Add("disable-bundled-ppapi-flash", "1");
 
-            // debugging port
+            // debugging port, in debug builds only
+#if DEBUG
             settings.CefCommandLineArgs.Add("remote-debugging-port", "6002");
+#endif
             if (ValmezaAPI.instance.checkSpelling == false)
                 settings.CefCommandLineArgs.Add("disable-spell-checking", "1");
             settings.CefCommandLineArgs.Add("disable-plugins-discovery", "1");

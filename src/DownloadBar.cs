@@ -29,8 +29,8 @@ namespace Valmeza
             var h = (int)Math.Round(s.Height * factor);
 
             var scaledImage = new Bitmap(w, h);
-            Graphics graphic = Graphics.FromImage(scaledImage);
-            graphic.DrawImage(image, 0, 0, w, h);
+            using (Graphics graphic = Graphics.FromImage(scaledImage))
+                graphic.DrawImage(image, 0, 0, w, h);
 
             return scaledImage;
         }

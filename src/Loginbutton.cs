@@ -26,7 +26,7 @@ namespace Valmeza {
         protected override CreateParams CreateParams {
             get {
                 CreateParams cp = base.CreateParams;
-                cp.Style |= 0x20;
+                cp.ExStyle |= 0x20;
                 return cp;
             }
         }
@@ -85,7 +85,8 @@ namespace Valmeza {
             // drawing.
             if (this.Text.Length > 0) {
                 SizeF size = e.Graphics.MeasureString(this.Text, this.Font);
-                e.Graphics.DrawString(this.Text, this.Font, new SolidBrush(this.ForeColor), (this.ClientSize.Width - size.Width) / 2, (this.ClientSize.Height - size.Height) / 2);
+                using (Brush textBrush = new SolidBrush(this.ForeColor))
+                    e.Graphics.DrawString(this.Text, this.Font, textBrush, (this.ClientSize.Width - size.Width) / 2, (this.ClientSize.Height - size.Height) / 2);
             }
         }
 

@@ -84,6 +84,15 @@ namespace Valmeza
 			// The timer is not started here. It starts only once Image or Interval is set.
 			Timer.Interval = Interval;
 			Timer.Elapsed += Timer_Elapsed;
+			// Ticks are raised on the control's UI thread.
+			Timer.SynchronizingObject = this;
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing)
+				Timer.Dispose();
+			base.Dispose(disposing);
 		}
 
 		/// <summary>
@@ -123,8 +132,8 @@ namespace Valmeza
 		}
 		private void Timer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			// Elapsed fires on a thread-pool thread because no SynchronizingObject is set, so this
-			// counter and the Invalidate call run off the UI thread.
+			// Elapsed is raised on the UI thread through SynchronizingObject, so this counter and
+			// the Invalidate call run there.
 			currentFrame = checked(currentFrame + 1);
 
 			// Wraps back to the first frame. For a 320x32 strip, numFrames is 10 and frames run 0
@@ -207,6 +216,7 @@ namespace Valmeza
 					// before drawing the spinner
 					using (Bitmap temp = new Bitmap(this.Width, this.Parent.ClientRectangle.Height))
 					using (Graphics g = Graphics.FromImage(temp))
+					using (ImageAttributes attributes = new ImageAttributes())
 					{
 						// if we do not have a set background colour, get our parents
 						// and use it for ourselves
@@ -232,7 +242,7 @@ namespace Valmeza
 							frameWidth,
 							frameHeight,
 							GraphicsUnit.Pixel,
-							new ImageAttributes());
+							attributes);
 
 						// draw the backing store onto the control
 						pe.Graphics.DrawImageUnscaled(temp, 0, 0);

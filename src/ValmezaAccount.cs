@@ -72,8 +72,8 @@ namespace Valmeza
 
       if (Guid != _guid)
       {
-        guid = _guid;
         oldGuid = guid;
+        guid = _guid;
         if (frame != null)
           frame.setBrowserCachePath(this);
         api.StoreConfig();
@@ -238,7 +238,8 @@ namespace Valmeza
       if( success )
       {
         Ticket = r.ticket;
-        setGuid( r.account_id );
+        if( !setGuid( r.account_id ) )
+          return true;
         DisplayName = "";
         StoreConfig();
         loginStatus = ValmezaAccount.LoginStatus.Successful;
@@ -600,7 +601,7 @@ namespace Valmeza
           case 200:
             break;
           default:
-            log( "listen/connect failed (" + resultCode.ToString() + "), Exception: " + ex.Message );
+            log( "listen/connect failed (" + resultCode.ToString() + "), Exception: " + ex?.Message );
             break;
         }
       } );
@@ -661,7 +662,8 @@ namespace Valmeza
       log( "startupCheck called" );
       isLoggedIn = false;
       connectionFailed = false;
-      bool success = false;
+      // only a forced upgrade fails the check; any other answer is told by isLoggedIn
+      bool success = true;
 
       if( cookieContainer == null )
         cookieContainer = new System.Net.CookieContainer();
@@ -726,6 +728,7 @@ namespace Valmeza
         if( wrs == null )
         {
           log( "startupCheck failed, exception: " + ex.Message );
+          connectionFailed = true;
           connected = false;
           return true;
         }
@@ -907,7 +910,11 @@ namespace Valmeza
           }
         }
 
-        if( connectionFailed )
+        if( appStatus == AppStatus.UPGRADE_NEEDED )
+        {
+          // the upgrade closes the application; the stored account stays
+        }
+        else if( connectionFailed )
         {
           appStatus = AppStatus.CONNECTION_FAILED;
         }
@@ -992,7 +999,7 @@ namespace Valmeza
         Initials = subkey.GetValue( "Initials", "??" ).ToString();
 
         Ticket = subkey.GetValue( "Ticket", "" ).ToString();
-
+        subkey.Close();
       }
       catch( Exception ex )
       {
@@ -1008,6 +1015,7 @@ namespace Valmeza
         if( subkey != null )
         {
           subkey.DeleteSubKeyTree( Guid, false );
+          subkey.Close();
         }
       }
       catch( Exception ex )
@@ -1046,7 +1054,7 @@ namespace Valmeza
         subkey.SetValue( "Ticket", Ticket );
       else
         subkey.DeleteValue( "Ticket", false );
-
+      subkey.Close();
     }
 
     #endregion

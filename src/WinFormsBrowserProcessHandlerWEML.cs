@@ -162,8 +162,12 @@ namespace Valmeza
 
         void OnExtraTimer(object sender, EventArgs e)
         {
-            System.Diagnostics.Debug.Assert(System.Threading.Thread.CurrentThread.ManagedThreadId == ValmezaAPI.mainThreadId);
-            CefSharp.Cef.DoMessageLoopWork();
+            // Timer events arrive on a pool thread, so the work is posted to the scheduler's thread.
+            factory.StartNew(() =>
+            {
+                System.Diagnostics.Debug.Assert(System.Threading.Thread.CurrentThread.ManagedThreadId == ValmezaAPI.mainThreadId);
+                CefSharp.Cef.DoMessageLoopWork();
+            });
         }
 
         #endregion
@@ -172,6 +176,8 @@ namespace Valmeza
         #region IDisposable
         public virtual void Dispose()
         {
+            timer.Dispose();
+            extratimer.Dispose();
         }
         #endregion
     }

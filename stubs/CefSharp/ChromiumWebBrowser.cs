@@ -25,7 +25,14 @@ namespace CefSharp
         public static void ExecuteScriptAsync(this IWebBrowser browser, string script) { ((WinForms.ChromiumWebBrowser)browser).run(script, null); }
         public static void ShowDevTools(this IWebBrowser browser) { ((WinForms.ChromiumWebBrowser)browser).showDevTools(); }
         public static void SetZoomLevel(this IWebBrowser browser, double zoomLevel) { ((WinForms.ChromiumWebBrowser)browser).setZoom(zoomLevel); }
-        public static IFrame GetMainFrame(this IWebBrowser browser) { return (WinForms.ChromiumWebBrowser)browser; }
+        public static IFrame GetMainFrame(this IWebBrowser browser)
+        {
+            // As in the engine, the frame is there only once the browser is made (IsBrowserInitializedChanged).
+            var b = (WinForms.ChromiumWebBrowser)browser;
+            if (!b.IsBrowserInitialized)
+                throw new InvalidOperationException("The browser is not yet initialized.");
+            return b;
+        }
     }
 }
 

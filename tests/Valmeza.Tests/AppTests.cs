@@ -107,6 +107,16 @@ namespace Valmeza.Tests
                 Assert.True(retry.Enabled);
                 Assert.Equal(10000, retry.Interval);
                 Assert.True(App.WaitFor(() => string.Join("|", F.Tray()).Contains("down-guid - offline|Reconnect")));
+
+                // a server that takes the check and drops it without an answer fails the connection too
+                var drop = new System.Net.Sockets.TcpListener(IPAddress.Loopback, F.Port);
+                drop.Start();
+                ThreadPool.QueueUserWorkItem(o => { try { while (true) using (var c = drop.AcceptTcpClient()) c.GetStream().Read(new byte[65536], 0, 65536); } catch (Exception) { } });
+                var dropped = new ValmezaAccount(F.Api, "drop-guid") { Ticket = "0123456789abcdef" };
+                dropped.checkConnection(false, true);
+                drop.Stop();
+                App.Get<System.Timers.Timer>(dropped, "checkTimer")?.Stop();
+                Assert.Equal(AppStatus.CONNECTION_FAILED, dropped.appStatus);
             }
             finally
             {
@@ -117,25 +127,20 @@ namespace Valmeza.Tests
             F.Api.removeAccount(a);
         }
 
-        Task<bool> startupCheckWithDialog(out string dialog)
-        {
-            var a = new ValmezaAccount(F.Api, "new-guid");
-            Task<bool> check = Task.Run(() => { bool loggedIn, failed; return a.startupCheck(out loggedIn, out failed); });
-            dialog = F.Dialog();
-            Assert.True(check.Wait(10000));
-            return check;
-        }
-
         [Fact, Last]
-        public void ForcedUpgradeUnderPolicyShowsAMessageAndExits()
+        public void ForcedUpgradeUnderPolicyShowsAMessageAndExitsKeepingTheAccount()
         {
             F.Server("--force-upgrade http://127.0.0.1:1/setup.exe");
             int exits = F.Exits;
+            var a = new ValmezaAccount(F.Api, "upgrade-guid") { Ticket = "0123456789abcdef" };
+            a.StoreConfig();
             string dialog;
             F.Api.UpgradeDisabled = true;
             try
             {
-                Assert.False(startupCheckWithDialog(out dialog).Result);
+                Task check = Task.Run(() => a.checkConnection(false, true));
+                dialog = F.Dialog();
+                Assert.True(check.Wait(10000));
             }
             finally
             {
@@ -143,6 +148,9 @@ namespace Valmeza.Tests
             }
             Assert.Contains("outdated and needs to be updated!", dialog);
             Assert.True(App.WaitFor(() => F.Exits > exits));
+            Assert.Equal(AppStatus.UPGRADE_NEEDED, a.appStatus);
+            Thread.Sleep(500);
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(@"Software\Valmeza\Config\accounts\upgrade-guid"));
         }
 
         [Fact]

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Valmeza.Tests
@@ -76,6 +79,23 @@ namespace Valmeza.Tests
                 Assert.Equal(new Size(48, 48), s.Size);
                 Assert.Equal(1, App.Get<int>(s, "numFrames"));
             }
+
+            // it animates on the UI thread and its timer stops when it is disposed
+            var threads = new List<int>();
+            Spinner shown = F.Ui(() =>
+            {
+                var form = new Form();
+                var s = new Spinner { Image = new Bitmap(320, 32), Interval = 20 };
+                form.Controls.Add(s);
+                form.Show();
+                s.Invalidated += (o, e) => { lock (threads) threads.Add(Thread.CurrentThread.ManagedThreadId); };
+                return s;
+            });
+            Assert.True(App.WaitFor(() => { lock (threads) return threads.Count >= 3; }));
+            int ui = F.Ui(() => Thread.CurrentThread.ManagedThreadId);
+            lock (threads) Assert.All(threads, t => Assert.Equal(ui, t));
+            F.Ui(() => shown.FindForm().Close());
+            Assert.False(App.Get<System.Timers.Timer>(shown, "Timer").Enabled);
         }
 
         [Fact]

@@ -33,6 +33,12 @@ namespace Valmeza.Tests
             long mark = F.Mark();
             F.Ui(() => menu.MenuItems[1].PerformClick());
             Assert.True(App.WaitFor(() => F.Log(mark).Contains("console: 'menuAction m1'")));
+
+            // a menu update for a window that is gone gives up instead of retrying forever
+            ValmezaAccount other;
+            BrowserFrame closed = F.NewFrame(out other);
+            F.Ui(() => closed.FindForm().Close());
+            Assert.True(Task.Run(() => closed.updateMenu()).Wait(5000));
         }
 
         [Fact]
