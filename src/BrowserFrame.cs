@@ -15,8 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using AdptTo = CefSharp.AsyncExtensions;
-
 namespace Valmeza
 {
     public class BrowserFrame : Control, IRequestHandler, ILifeSpanHandler, IKeyboardHandler, IDialogHandler, IContextMenuHandler, ILoadHandler, IFocusHandler
@@ -617,7 +615,7 @@ namespace Valmeza
                 cc.Path = c.Path;
                 cc.Value = c.Value;
                 cc.Expires = c.Expires;
-                Task<bool> t = AdptTo.SetCookieAsync(cm, ValmezaAPI.BASEURI, cc);
+                Task<bool> t = cm.SetCookieAsync(ValmezaAPI.BASEURI, cc);
                 t.ContinueWith(x =>
                 {
                     log(String.Format("setBrowserCookies(): cookie {1}/{2} set, result: {0}", x.Result, cc.Name, cc.Path));

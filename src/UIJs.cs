@@ -240,8 +240,8 @@ namespace Valmeza
       {
         account.log("FL_UI.openPopup (@" + url + " "+width+"X"+height + "): url: " + url);
         string safeUrl = (url ?? "").Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
-        string sHandle = String.Format("window.open('{0}','_new','width={1},height={2}');", safeUrl, 1000000 + width, 1000000 + height);
-        account.Frame.Browser.ExecuteScriptAsync(sHandle);
+        string script = String.Format("window.open('{0}','_new','width={1},height={2}');", safeUrl, 1000000 + width, 1000000 + height);
+        account.Frame.Browser.ExecuteScriptAsync(script);
       } catch (Exception e)
       {
         ValmezaAPI.log("FLUI.openPopup(): " + e.Message);

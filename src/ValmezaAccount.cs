@@ -334,7 +334,7 @@ namespace Valmeza
           LoginForm.Instance.Visible = false;
           if( LoginForm.Instance.ShowDialog() != DialogResult.OK )
           {
-            MainForm.Instance.BeginInvoke( new _delegate( () =>
+            MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
             {
               // Cancel. Remove account from list.
               api.removeAccount( this );
@@ -346,7 +346,7 @@ namespace Valmeza
 
           if( loginStatus == ValmezaAccount.LoginStatus.Successful )
           {
-            MainForm.Instance.BeginInvoke( new _delegate( () =>
+            MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
             {
               var existing = api.findAccountByGuid(guid, this);
               if (existing != null)
@@ -837,7 +837,7 @@ namespace Valmeza
       EventHandler<ConnectionStatusChangeArgs> handler = OnConnectionStatusChange;
 
       if( handler != null )
-        MainForm.Instance.BeginInvoke( new _delegate( () =>
+        MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
         {
           handler( this, e );
         } ) );
@@ -883,7 +883,7 @@ namespace Valmeza
     public void checkConnection( bool startMinimized, bool check, bool _manualReconnect = false )
     {
       log( string.Format( "ValmezaAPI.checkConnection({0},{1},{2})", startMinimized, check, _manualReconnect ) );
-      MainForm.Instance.BeginInvoke( new _delegate( () =>
+      MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
       {
         TrayNotifier.CloseAll();
       } ) );
@@ -933,7 +933,7 @@ namespace Valmeza
       switch( appStatus )
       {
         case AppStatus.ONLINE:
-          MainForm.Instance.BeginInvoke( new _delegate( () =>
+          MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
           {
             StoreConfig();
             Show();
@@ -941,7 +941,7 @@ namespace Valmeza
           break;
 
         case AppStatus.LOGIN_NEEDED:
-          MainForm.Instance.BeginInvoke( new _delegate( () =>
+          MainForm.Instance.BeginInvoke( new MethodInvoker( () =>
           {
             DeleteConfig();
             doLogin();
@@ -1179,7 +1179,6 @@ namespace Valmeza
         && ( u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp );
     }
 
-    private delegate void _delegate();
     public string getText()
     {
       return DisplayName;

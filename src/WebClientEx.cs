@@ -7,10 +7,10 @@ namespace Valmeza
 	{
 		public 	String 				Method
 		{
-			get { return(dm); }
-			set { dm = value; }
+			get { return(method); }
+			set { method = value; }
 		}
-		private String 				dm;
+		private String 				method;
 
 		protected 		override 	WebRequest GetWebRequest(Uri address)
 		{
