@@ -372,10 +372,9 @@ namespace Valmeza
         }
         public void startAnimation(LoadingAnimationType loadingAnimation)
         {
-            LoadingAnimationType animation = loadingAnimation;
             this.loadingAnimation = loadingAnimation;
             ChromiumWebBrowser br = browser;
-            switch (animation)
+            switch (loadingAnimation)
             {
                 case LoadingAnimationType.None:
                     if (br != null)
@@ -588,7 +587,7 @@ namespace Valmeza
         void browser_ConsoleMessage(object sender, ConsoleMessageEventArgs e)
         {
             if (e != null)
-                log(string.Format("console: '{0}' in {1} at line {2}", new object[]{e.Message, e.Source, e.Line}));
+                log(string.Format("console: '{0}' in {1} at line {2}", e.Message, e.Source, e.Line));
             else
                 log("console: unknown/invalid message");
         }
@@ -609,7 +608,6 @@ namespace Valmeza
                 log("Warning: no cookies in API container!");
             }
             foreach (System.Net.Cookie c in listCookies) {
-                string debugString = "; expires = " + c.Expires.ToUniversalTime().ToString("r");
                 CefSharp.Cookie cc = new CefSharp.Cookie();
                 cc.Name = c.Name;
                 cc.Path = c.Path;
@@ -822,9 +820,9 @@ namespace Valmeza
             }
             
             // remove unwanted items
-            model.Remove((CefMenuCommand)CefMenuCommand.Find);
-            model.Remove((CefMenuCommand)CefMenuCommand.Print);
-            model.Remove((CefMenuCommand)CefMenuCommand.ViewSource);
+            model.Remove(CefMenuCommand.Find);
+            model.Remove(CefMenuCommand.Print);
+            model.Remove(CefMenuCommand.ViewSource);
 
             for (int i = 0; i < model.Count; i++)
             {
@@ -1047,7 +1045,7 @@ namespace Valmeza
 
         bool IRequestHandler.OnBeforeBrowse(IWebBrowser browser, IBrowser b, IFrame frame, IRequest request, bool isRedirect)
         {
-            log(string.Format("OnBeforeBrowse browser={0}, request={1}, isRedirect={2}", ((object)browser).GetHashCode(), request.Url, isRedirect));
+            log(string.Format("OnBeforeBrowse browser={0}, request={1}, isRedirect={2}", browser.GetHashCode(), request.Url, isRedirect));
             if (request.Url.StartsWith("chrome-devtools://"))
             {
                 return false;

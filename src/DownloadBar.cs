@@ -122,7 +122,7 @@ namespace Valmeza
             int count = 0;
             for (int i = 0; i < files.Count; i++)
             {
-                DownloadFile f = (DownloadFile)(files[i]);
+                DownloadFile f = files[i];
                 if (!f.Done)
                     count += 1;
             }
@@ -134,7 +134,7 @@ namespace Valmeza
             ValmezaAPI.log(String.Format("DownloadManager:: CancelAll ({0}/{1})", pendingFilesCount(), files.Count()));
             for (int i = 0; i < files.Count; i++)
             {
-                DownloadFile f = (DownloadFile)(files[i]);
+                DownloadFile f = files[i];
                 if (!f.Done)
                 {
                     if (forced)
@@ -182,7 +182,7 @@ namespace Valmeza
                 int left = 0;
                 for (int i = 0; i < files.Count; i++)
                 {
-                    DownloadFile f = (DownloadFile)files[i];
+                    DownloadFile f = files[i];
                     // A file is shown only if it ends at least 5 pixels before the close button.
                     // With the button at 674 and a file 100 wide, that needs left <= 555. A hidden
                     // file does not advance left, so a later, narrower file can still be shown.

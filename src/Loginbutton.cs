@@ -77,8 +77,7 @@ namespace Valmeza {
             if (img != null)
                 e.Graphics.DrawImage(img, 0, 0, img.Width, img.Height);
             else {
-                Brush b = Brushes.Blue;
-                e.Graphics.FillRectangle(b, 0, 0, this.ClientRectangle.Width, this.ClientRectangle.Height);
+                e.Graphics.FillRectangle(Brushes.Blue, 0, 0, this.ClientRectangle.Width, this.ClientRectangle.Height);
             }
 
             // The caption is centred from its measured size; an empty Text skips measuring and

@@ -64,9 +64,9 @@ namespace Valmeza
         {
             // ExceptionObject need not derive from Exception, so exx below can be null for such
             // objects.
-            if (e.ExceptionObject as Exception is FileNotFoundException feex)
+            if (e.ExceptionObject is FileNotFoundException feex)
             {
-                winforms.MessageBox.Show((e.ExceptionObject as Exception).Message + " fex:" + feex.FileName, "Unhandled UI Exception: " + (e.ExceptionObject as Exception).GetType());
+                winforms.MessageBox.Show(feex.Message + " fex:" + feex.FileName, "Unhandled UI Exception: " + feex.GetType());
             }
             else
             {

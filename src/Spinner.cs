@@ -43,7 +43,7 @@ namespace Valmeza
 				interval = value;
 				// Setting the interval starts the timer even when no image is set. Ticks then only
 				// advance the counter and repaint the red block.
-				if (Timer != null) { Timer.Interval = interval; if (Timer != null) Timer.Start(); }
+				if (Timer != null) { Timer.Interval = interval; Timer.Start(); }
 			}
 		}
 
@@ -134,7 +134,7 @@ namespace Valmeza
 		{
 			// Elapsed is raised on the UI thread through SynchronizingObject, so this counter and
 			// the Invalidate call run there.
-			currentFrame = checked(currentFrame + 1);
+			currentFrame++;
 
 			// Wraps back to the first frame. For a 320x32 strip, numFrames is 10 and frames run 0
 			// to 9. If the strip is narrower than it is tall, numFrames is 0 and the frame stays
@@ -172,7 +172,7 @@ namespace Valmeza
 
 				// translate graphics so matching part of parent
 				// is drawn at the right place
-				g.TranslateTransform(checked(0 - myRectangle.X), checked(0 - myRectangle.Y));
+				g.TranslateTransform(-myRectangle.X, -myRectangle.Y);
 
 				// The finally block undoes the translation even if the parent's paint code throws,
 				// so later drawing on g is not shifted.
@@ -237,7 +237,7 @@ namespace Valmeza
 						// and the size of the frame we will show
 						g.DrawImage(Image,
 							this.ClientRectangle,
-							checked(currentFrame * frameWidth),
+							currentFrame * frameWidth,
 							0,
 							frameWidth,
 							frameHeight,

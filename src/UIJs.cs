@@ -35,9 +35,8 @@ namespace Valmeza
     {
       try
       {
-        string ret = String.Format("{{\"version\":\"{0}\",\"app\":\"{1}\",\"os\":\"{2}\", \"api_version\":\"{3}\"}}",
+        return String.Format("{{\"version\":\"{0}\",\"app\":\"{1}\",\"os\":\"{2}\", \"api_version\":\"{3}\"}}",
           ValmezaAPI.VERSION, "ValmezaWin", ValmezaAPI.OSVERSION, ValmezaAPI.APIVERSION);
-        return ret;
       } catch(Exception e)
       {
         ValmezaAPI.log("FLUI.getVersion(): " + e.Message);
@@ -281,7 +280,7 @@ namespace Valmeza
     {
       try
       {
-        account.log(String.Format("FL_UI.populateAccountMenu()"));
+        account.log("FL_UI.populateAccountMenu()");
         frame.clearMenu(false);
         List<AccountMenuItem> items = (List<AccountMenuItem>)SimpleJson.SimpleJson.DeserializeObject(json_data,
               typeof(List<AccountMenuItem>));

@@ -99,12 +99,12 @@ namespace Valmeza
             return reentrancy_detected;
         }
 
-        private static nint myWndProc(nint hWnd, uint msg, nint wParam, nint lParam)
+        private static IntPtr myWndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)
         {
             return IntPtr.Zero;
         }
 
-        nint HWND_MESSAGE = new IntPtr(-3);
+        IntPtr HWND_MESSAGE = new IntPtr(-3);
 
         public WinFormsBrowserProcessHandlerWEML(System.Threading.Tasks.TaskScheduler scheduler)
         {
